@@ -56,11 +56,10 @@ namespace Managed
                 }
                 return ret;
             }
-            catch (StackOverflowException e)
+            catch (Exception e)
             {
                 lastError = e.Message;
-                // An empty result signals failure to callers such as TaskState; other exceptions
-                // from the web service call are not caught here and propagate.
+                // An empty result signals failure to callers such as TaskState.
                 return new Dictionary<string, object>(properties.Length);
             }
         }
@@ -149,8 +148,8 @@ namespace Managed
                 }
                 return info.state;
             }
-            // When the property could not be read, the result is reported as error, but lastError
-            // is not set by this path.
+            // When the property could not be read, the result is reported as error; a failed call
+            // has set lastError in GetProperties.
             return TaskInfoState.error;
         }
 
