@@ -9,11 +9,11 @@ public class DiskTests
     private readonly string path = Path.GetTempFileName();
     private IntPtr connection = IntPtr.Zero;
     private IntPtr disk = IntPtr.Zero;
+    private readonly VixDiskLibGenericLogFunc noLog = new VixDiskLibGenericLogFunc();
 
     private void OpenDisk()
     {
         File.WriteAllBytes(path, new byte[8 * vixDisk.VIXDISKLIB_SECTOR_SIZE]);
-        VixDiskLibGenericLogFunc noLog = new VixDiskLibGenericLogFunc();
         Assert.Equal(VixError.VIX_OK, vixDisk.Init(vixDisk.VIXDISKLIB_VERSION_MAJOR, vixDisk.VIXDISKLIB_VERSION_MINOR, noLog, noLog, noLog, null));
         vixDisk.VixDiskLibConnectParams connectParams = new vixDisk.VixDiskLibConnectParams();
         Assert.Equal(VixError.VIX_OK, vixDisk.Connect(ref connectParams, ref connection));
@@ -49,7 +49,7 @@ public class DiskTests
     public void MountedVolumeShowsItsLink()
     {
         OpenDisk();
-        Assert.Equal(VixError.VIX_OK, vixMount.Init(vixMount.VIXMNT_VERSION_MAJOR, vixMount.VIXMNT_VERSION_MINOR, new VixDiskLibGenericLogFunc(), new VixDiskLibGenericLogFunc(), new VixDiskLibGenericLogFunc(), null, null));
+        Assert.Equal(VixError.VIX_OK, vixMount.Init(vixMount.VIXMNT_VERSION_MAJOR, vixMount.VIXMNT_VERSION_MINOR, noLog, noLog, noLog, null, null));
         IntPtr diskSet = IntPtr.Zero, setInfo = IntPtr.Zero, handles = IntPtr.Zero, info = IntPtr.Zero;
         Assert.Equal(VixError.VIX_OK, vixMount.OpenDiskSet(new IntPtr[] { disk }, 1, vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskSet));
         Assert.Equal(VixError.VIX_OK, vixMount.GetDiskSetInfo(diskSet, ref setInfo));
