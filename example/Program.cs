@@ -54,7 +54,7 @@ class Program
         Check(vixDisk.GetInfo(disk, ref diskInfo));
         Console.WriteLine("disk: " + Marshal.PtrToStructure<vixDisk.VixDiskLibInfo>(diskInfo).capacity + " sectors, transport "
             + Marshal.PtrToStringUTF8(vixDisk.GetTransportMode(disk)));
-        vixDisk.FreeInfo(ref diskInfo);
+        vixDisk.FreeInfo(diskInfo);
         byte[] sector = new byte[vixDisk.VIXDISKLIB_SECTOR_SIZE];
         Encoding.UTF8.GetBytes("written by the Managed example").CopyTo(sector, 0);
         Check(vixDisk.Write(disk, 0, 1, sector));

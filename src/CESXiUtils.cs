@@ -97,6 +97,7 @@ namespace Managed
             spec.objectSet = new ObjectSpec[] { objSpec };
 
             ObjectContent[] objects = service.RetrieveProperties(sc.propertyCollector, new PropertyFilterSpec[] { spec });
+            service.DestroyView(vmContainerView);
             if (objects == null)
             {
                 // An empty inventory yields an empty dictionary rather than null.

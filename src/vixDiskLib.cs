@@ -238,7 +238,7 @@ namespace Managed
         public static extern VixError GetInfo(IntPtr diskHandle, ref IntPtr info);
 
         [System.Runtime.InteropServices.DllImport("vixDiskLib.dll", EntryPoint = "VixDiskLib_FreeInfo", ExactSpelling = true)]
-        public static extern void FreeInfo(ref IntPtr info);
+        public static extern void FreeInfo(IntPtr info);
 
         [System.Runtime.InteropServices.DllImport("vixDiskLib.dll", EntryPoint = "VixDiskLib_ListTransportModes", ExactSpelling = true)]
         public static extern IntPtr ListTransportModes();

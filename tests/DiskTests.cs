@@ -41,7 +41,7 @@ public class DiskTests
         IntPtr info = IntPtr.Zero;
         Assert.Equal(VixError.VIX_OK, vixDisk.GetInfo(disk, ref info));
         Assert.Equal(8UL, Marshal.PtrToStructure<vixDisk.VixDiskLibInfo>(info).capacity);
-        vixDisk.FreeInfo(ref info);
+        vixDisk.FreeInfo(info);
         CloseDisk();
     }
 

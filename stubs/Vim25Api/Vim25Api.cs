@@ -82,6 +82,7 @@ namespace Vim25Api
     {
         private readonly List<KeyValuePair<ManagedObjectReference, Dictionary<string, object>>> inventory =
             new List<KeyValuePair<ManagedObjectReference, Dictionary<string, object>>>();
+        private int views;
 
         /// <summary>
         /// Adds an object to the inventory with its named properties, in place of the server's own.
@@ -119,7 +120,12 @@ namespace Vim25Api
             }
             Dictionary<string, object> properties = new Dictionary<string, object>();
             properties["view"] = view.ToArray();
-            return Add("ContainerView", "session[" + inventory.Count + "]", properties);
+            return Add("ContainerView", "session[" + ++views + "]", properties);
+        }
+
+        public void DestroyView(ManagedObjectReference view)
+        {
+            inventory.RemoveAll(entry => entry.Key.type == view.type && entry.Key.Value == view.Value);
         }
 
         public ObjectContent[] RetrieveProperties(ManagedObjectReference propertyCollector, PropertyFilterSpec[] specSet)

@@ -120,10 +120,9 @@ VixError VixDiskLib_GetInfo(VixDisk *disk, VixDiskLibInfo **info)
    return VIX_OK;
 }
 
-void VixDiskLib_FreeInfo(VixDiskLibInfo **info)
+void VixDiskLib_FreeInfo(VixDiskLibInfo *info)
 {
-   free(*info);
-   *info = NULL;
+   free(info);
 }
 
 const char *VixDiskLib_ListTransportModes(void)
