@@ -68,7 +68,7 @@ namespace Managed
         {
             // The view is recursive from the root folder, so every object of moRefType in the
             // inventory is returned, not only direct children.
-            ManagedObjectReference vmContainerView = service.CreateContainerView(
+            ManagedObjectReference containerView = service.CreateContainerView(
                 sc.viewManager,
                 sc.rootFolder,
                 new String[] { moRefType },
@@ -87,7 +87,7 @@ namespace Managed
 
             ObjectSpec objSpec = new ObjectSpec();
             objSpec.selectSet = new SelectionSpec[]{traverseEntities};
-            objSpec.obj = vmContainerView;
+            objSpec.obj = containerView;
             // skip is true so the view object itself is left out of the results; only the objects
             // reached through its "view" property are reported.
             objSpec.skip = true;
@@ -97,7 +97,7 @@ namespace Managed
             spec.objectSet = new ObjectSpec[] { objSpec };
 
             ObjectContent[] objects = service.RetrieveProperties(sc.propertyCollector, new PropertyFilterSpec[] { spec });
-            service.DestroyView(vmContainerView);
+            service.DestroyView(containerView);
             if (objects == null)
             {
                 // An empty inventory yields an empty dictionary rather than null.
